@@ -81,9 +81,6 @@ namespace Managed
         {
             [FieldOffsetAttribute(0)]
             public VixDiskLibUidPasswdCreds uid;
-
-            [FieldOffsetAttribute(0)]
-            public VixDiskLibSessionIdCreds sessionId;
         }
 
         public struct VixDiskLibGeometry

@@ -561,7 +561,7 @@ namespace Managed
                 vixParams.creds.uid.userName = _srcLogin;
                 vixParams.creds.uid.password = _srcPassword;
                 vixParams.port = 902;
-                vixParams.credType = (uint)vixDisk.VIXDISKLIB_CRED_TYPE.VIXDISKLIB_CRED_UID;
+                vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
                 vixParams.vmxSpec = path + @"?dcPath=" + _srcDatacenterName + @"&dsName=" + _srcDatastoreName;
 
                 VixError err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcDiskHandle);
@@ -577,7 +577,7 @@ namespace Managed
                 vixParams2.creds.uid.userName = _dstLogin;
                 vixParams2.creds.uid.password = _dstPassword;
                 vixParams2.port = 902;
-                vixParams2.credType = (uint)vixDisk.VIXDISKLIB_CRED_TYPE.VIXDISKLIB_CRED_UID;
+                vixParams2.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
                 // так как мы создали новый каталог для ВМ, то vmx-файл у нас будет в нём
                 // (логично, не так ли?)
                 vixParams2.vmxSpec = dstVmPath + @"?dcPath=" + _dstDatacenterName + @"&dsName=" + _dstDatastoreName;
@@ -596,7 +596,7 @@ namespace Managed
                     IntPtr diskMainSrc = IntPtr.Zero;
                     IntPtr diskMainDst = IntPtr.Zero;
                     err = vixDisk.Open(srcDiskHandle, sourcePaths[i],
-                                        (uint)vixDisk.VIXDISKLIB_FLAG.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskMainSrc);
+                                        (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskMainSrc);
                     if (err != VixError.VIX_OK)
                     {
                         _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -780,7 +780,7 @@ namespace Managed
                             return false;
                         }
 
-                        perf.SourceInfo.ulReadBytes += count;
+                        perf.SourceInfo.ulReadBytes += newDiskCap % count;
                         perf.TargetInfo.ulWrittenBytes = perf.SourceInfo.ulReadBytes;
 
                         if (perfInfo != IntPtr.Zero)
@@ -1130,7 +1130,7 @@ namespace Managed
             vixParams.creds.uid.userName = _srcLogin;
             vixParams.creds.uid.password = _srcPassword;
             vixParams.port = 902;
-            vixParams.credType = (uint)vixDisk.VIXDISKLIB_CRED_TYPE.VIXDISKLIB_CRED_UID;
+            vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
             vixParams.vmxSpec = null;
 
             err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcDiskHandle);
@@ -1141,7 +1141,7 @@ namespace Managed
             vixParams2.creds.uid.userName = _dstLogin;
             vixParams2.creds.uid.password = _dstPassword;
             vixParams2.port = 902;
-            vixParams2.credType = (uint)vixDisk.VIXDISKLIB_CRED_TYPE.VIXDISKLIB_CRED_UID;
+            vixParams2.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
             vixParams2.vmxSpec = null;
 
             err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstDiskHandle);
@@ -1152,7 +1152,7 @@ namespace Managed
             IntPtr diskMainDst = IntPtr.Zero;
 
             String srcPath = "[" + _srcDatastoreName + "] " + srcDiskPath;
-            err = vixDisk.Open(srcDiskHandle, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
+            err = vixDisk.Open(srcDiskHandle, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
                                 ref diskMainSrc);
             if (err != VixError.VIX_OK)
                 return false;

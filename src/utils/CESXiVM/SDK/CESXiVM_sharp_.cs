@@ -275,6 +275,9 @@ namespace Managed
         {
 
             string id = "";
+            foreach(KeyValuePair<ManagedObjectReference, Dictionary<string,object>> item in CESXiUtils.EnumObjectsWithProperties(service,sc,"VirtualMachine",new string[] {"name"}))
+                if(item.Value.ContainsKey("name") && item.Value["name"] as string == name)
+                    id = item.Key.Value;
             return id;
         }
 
@@ -682,7 +685,7 @@ namespace Managed
 					    vmInfo.config = output.ContainsKey("config.files.vmPathName") ? output["config.files.vmPathName"] as string : "";
 					    vmInfo.memory = output.ContainsKey("config.hardware.memoryMB") ? output["config.hardware.memoryMB"] as int? : -1;
 					    vmInfo.cpu = output.ContainsKey("summary.quickStats.overallCpuUsage") ? output["summary.quickStats.overallCpuUsage"] as int? : -1;
-					    vmInfo.CBT = output.ContainsKey("config.changeTrackingEnabled") ? (output["config.changeTrackingEnabled"] as bool?).Value ? CBTState.CBT_Enabled : CBTState.CBT_Disabled : CBTState.CBT_Unknown;
+					    vmInfo.CBT = output.ContainsKey("config.changeTrackingEnabled") ? (output["config.changeTrackingEnabled"] as bool?).Value ? CBTState.CBT_On : CBTState.CBT_Off : CBTState.CBT_Unknown;
 					    vmInfo.state_power = output.ContainsKey("runtime.powerState") ? output["runtime.powerState"] as VirtualMachinePowerState? : VirtualMachinePowerState.poweredOff;
 					    vmInfo.tools_status = output.ContainsKey("guest.toolsStatus") ? output["guest.toolsStatus"] as VirtualMachineToolsStatus? : VirtualMachineToolsStatus.toolsNotInstalled;
 					    vmInfo.faultTolerance = output.ContainsKey("runtime.faultToleranceState") ? output["runtime.faultToleranceState"] as VirtualMachineFaultToleranceState? : VirtualMachineFaultToleranceState.notConfigured;
