@@ -320,6 +320,7 @@ namespace Vim25Api
                     devices.Add(controller);
                 }
             }
+            int n = 0;
             foreach (KeyValuePair<int, string> file in Disks(vm))
             {
                 VirtualDisk disk = new VirtualDisk();
@@ -327,7 +328,7 @@ namespace Vim25Api
                 disk.controllerKey = 1000 + (file.Key - 2000) / 16;
                 disk.unitNumber = (file.Key - 2000) % 16;
                 disk.deviceInfo = new Description();
-                disk.deviceInfo.label = "Hard disk " + (devices.Count + 1);
+                disk.deviceInfo.label = "Hard disk " + ++n;
                 string local = LocalPath(file.Value);
                 disk.capacityInKB = File.Exists(local) ? new System.IO.FileInfo(local).Length / 1024 : 0;
                 VirtualDiskFlatVer2BackingInfo backing = new VirtualDiskFlatVer2BackingInfo();
@@ -563,7 +564,7 @@ namespace Vim25Api
                 changeIds[disk.Key] = null;
                 if (!Tracking(vm))
                     continue;
-                changeIds[disk.Key] = Guid.NewGuid() + "/" + (next + 1);
+                changeIds[disk.Key] = Guid.NewGuid().ToString();
                 vm.blocks[changeIds[disk.Key]] = Fingerprints(LocalPath(disk.Value));
             }
             Snapshot snapshot = new Snapshot();
