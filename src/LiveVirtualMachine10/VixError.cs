@@ -1,5 +1,3 @@
-using System;
-
 namespace Managed
 {
     // VIX error code (VixError in vix.h), a 64-bit value returned by vixDiskLib and vixMntapi

@@ -69,11 +69,6 @@ VixError VixDiskLib_GetInfo(const VixDiskStub *disk, VixDiskLibInfo **info)
    return VIX_OK;
 }
 
-void VixDiskLib_FreeInfo(VixDiskLibInfo *info)
-{
-   free(info);
-}
-
 VixError VixDiskLib_Read(VixDiskStub *disk, uint64_t startSector, uint64_t numSectors, uint8_t *buffer)
 {
    if (startSector + numSectors > disk->sectors)
