@@ -76,11 +76,12 @@ namespace Managed
             public string password;
         }
 
-        [StructLayoutAttribute(LayoutKind.Explicit, CharSet = CharSet.Auto)]
+        // a union as large as its largest member, VixDiskLibSessionIdCreds: uid and one pointer more
+        [StructLayoutAttribute(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         public struct VixDiskLibCreds
         {
-            [FieldOffsetAttribute(0)]
             public VixDiskLibUidPasswdCreds uid;
+            private IntPtr sessionIdKey;
         }
 
         public struct VixDiskLibGeometry
@@ -189,7 +190,7 @@ namespace Managed
 
         [DllImport("vixDiskLib.dll", EntryPoint = "VixDiskLib_FreeInfo", ExactSpelling = true)]
         public static extern void FreeInfo(
-            ref IntPtr info
+            IntPtr info
         );
 
 
@@ -213,8 +214,8 @@ namespace Managed
         [DllImport("vixDiskLib.dll", EntryPoint = "VixDiskLib_Cleanup", ExactSpelling = true)]
         public static extern VixError Cleanup(
             ref VixDiskLibConnectParams connectParams,
-            UInt32 numCleanedUp,
-            UInt32 numRemaining
+            ref UInt32 numCleanedUp,
+            ref UInt32 numRemaining
             );
 
         [DllImport("vixDiskLib.dll", EntryPoint = "VixDiskLib_Exit", ExactSpelling = true)]

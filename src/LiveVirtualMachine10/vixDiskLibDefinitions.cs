@@ -12,11 +12,7 @@ public struct ChangedAreaM
 namespace Managed
 {
     //originally declared in vixDiskLib.h
-    public struct VixDiskLibGenericLogFunc
-    {
-        public System.IntPtr fmt;
-        public System.IntPtr va_list;
-    };
+    public delegate void VixDiskLibGenericLogFunc(System.IntPtr fmt, System.IntPtr va_list);
 
     // CBT variables describing CBT state
 

@@ -11,7 +11,10 @@ typedef struct {
    char *vmxSpec;
    char *serverName;
    uint32_t credType;
-   struct { char *userName; char *password; } creds;
+   union {
+      struct { char *userName; char *password; } uid;
+      struct { char *cookie; char *userName; char *key; } sessionId;
+   } creds;
    uint32_t port;
 } VixDiskLibConnectParams;
 #pragma pack(pop)
@@ -27,15 +30,51 @@ typedef struct {
    char *parentFileNameHint;
 } VixDiskLibInfo;
 
-typedef struct { char serverName[256]; } Connection;
+typedef struct Connection {
+   char serverName[256];
+   uint32_t port;
+   struct Connection *next;
+} Connection;
+
+static Connection *connections; /* the open connections, until VixDiskLib_Disconnect */
 
 VixError VixDiskLib_ConnectEx(const VixDiskLibConnectParams *params, int readOnly, const char *snapshotRef,
                               const char *transportModes, Connection **connection)
 {
-   if (params == NULL || params->serverName == NULL || connection == NULL)
+   if (params == NULL || params->serverName == NULL || params->port == 0 || params->port > 65535 ||
+       connection == NULL)
       return VIX_E_INVALID_ARG;
    *connection = calloc(1, sizeof(Connection));
    snprintf((*connection)->serverName, sizeof (*connection)->serverName, "%s", params->serverName);
+   (*connection)->port = params->port;
+   (*connection)->next = connections;
+   connections = *connection;
+   return VIX_OK;
+}
+
+VixError VixDiskLib_Disconnect(Connection *connection)
+{
+   for (Connection **c = &connections; *c != NULL; c = &(*c)->next)
+      if (*c == connection) {
+         *c = connection->next;
+         free(connection);
+         return VIX_OK;
+      }
+   return VIX_E_INVALID_ARG;
+}
+
+/* the leftover state of a server is the connections to it that were never disconnected: they are removed */
+VixError VixDiskLib_Cleanup(const VixDiskLibConnectParams *params, uint32_t *numCleanedUp, uint32_t *numRemaining)
+{
+   *numCleanedUp = *numRemaining = 0;
+   for (Connection **c = &connections; *c != NULL;)
+      if (strcmp((*c)->serverName, params->serverName) == 0 && (*c)->port == params->port) {
+         Connection *left = *c;
+         *c = left->next;
+         free(left);
+         ++*numCleanedUp;
+      } else
+         c = &(*c)->next;
    return VIX_OK;
 }
 
@@ -67,6 +106,11 @@ VixError VixDiskLib_GetInfo(const VixDiskStub *disk, VixDiskLibInfo **info)
    (*info)->adapterType = 3; /* VIXDISKLIB_ADAPTER_SCSI_LSILOGIC */
    (*info)->numLinks = 1;
    return VIX_OK;
+}
+
+void VixDiskLib_FreeInfo(VixDiskLibInfo *info)
+{
+   free(info);
 }
 
 VixError VixDiskLib_Read(VixDiskStub *disk, uint64_t startSector, uint64_t numSectors, uint8_t *buffer)

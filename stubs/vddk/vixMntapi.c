@@ -1,11 +1,12 @@
 /* Stand-in for VMware VDDK's vixMntapi: a disk set over open vixDiskLib stand-in disks, one volume per disk.
    Mounting marks the volume mounted and gives the disk's file as its symbolic link; it reads no guest file system,
    so the disk set has no OS. Struct layouts follow the managed declarations in vixMount.cs. */
+#include <stdarg.h>
 #include <stdlib.h>
 #include <string.h>
 #include "vixstub.h"
 
-typedef struct { void *fmt; void *va_list; } VixDiskLibGenericLogFunc;
+typedef void (*VixDiskLibGenericLogFunc)(const char *fmt, va_list args);
 
 typedef struct {
    int64_t openFlags;

@@ -11,13 +11,14 @@ namespace Managed.Tests
         private readonly string address = Standin.FreeAddress();
         private readonly EsxiHost host;
         private IntPtr connection = IntPtr.Zero, disk = IntPtr.Zero, diskSet = IntPtr.Zero, volumes = IntPtr.Zero;
+        private vixDisk.VixDiskLibConnectParams connect = new vixDisk.VixDiskLibConnectParams();
 
         public VixMountTests()
         {
             Standin.SeedVm(address, "DS1", "vm1", Standin.Pattern(1024 * 1024, 5));
             host = Standin.Start(address, "DS1");
-            vixDisk.VixDiskLibConnectParams connect = new vixDisk.VixDiskLibConnectParams();
             connect.serverName = address;
+            connect.port = 902;
             connect.creds.uid.userName = Standin.User;
             connect.creds.uid.password = Standin.Password;
             connect.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
@@ -50,7 +51,14 @@ namespace Managed.Tests
         public void MountAndDismountAVolume()
         {
             IntPtr info = IntPtr.Zero;
+            Assert.Equal(VixError.VIX_OK, vixDisk.GetInfo(disk, ref info));
+            Assert.Equal(2048ul, ((vixDisk.VixDiskLibInfo)Marshal.PtrToStructure(info, typeof(vixDisk.VixDiskLibInfo))).capacity);
+            vixDisk.FreeInfo(info);
+            Assert.Equal(VixError.VIX_OK, vixMount.Init(vixMount.VIXMNT_VERSION_MAJOR, vixMount.VIXMNT_VERSION_MINOR,
+                                                        null, null, null, null, Path.GetTempPath()));
             Assert.Equal(VixError.VIX_OK, vixMount.GetDiskSetInfo(diskSet, ref info));
+            Assert.Equal(Path.GetTempPath(),
+                         ((vixMount.VixDiskSetInfo)Marshal.PtrToStructure(info, typeof(vixMount.VixDiskSetInfo))).mountPath);
             vixMount.FreeDiskSetInfo(info);
             Assert.Equal(VixError.VIX_OK, vixMount.GetOsInfo(diskSet, ref info));
             Assert.Equal(vixMount.VixOsFamily.VIXMNTAPI_NO_OS,
@@ -67,6 +75,10 @@ namespace Managed.Tests
             volume = VolumeInfo();
             Assert.False(volume.isMounted);
             Assert.Null(volume.symbolicLink);
+
+            uint cleanedUp = 0, remaining = 0;
+            Assert.Equal(VixError.VIX_OK, vixDisk.Cleanup(ref connect, ref cleanedUp, ref remaining));
+            Assert.Equal(1u, cleanedUp); // the connection that was never disconnected
         }
 
         [Fact]
