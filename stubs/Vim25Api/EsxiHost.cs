@@ -500,16 +500,18 @@ namespace Vim25Api
             return null;
         }
 
-        public object CloneVM(ManagedObjectReference mor, string name)
+        // the copy lands on the datastore asked for, else beside the VM
+        public object CloneVM(ManagedObjectReference mor, string name, ManagedObjectReference datastore)
         {
             Vm vm = FindVm(mor);
-            string from = LocalPath("[" + vm.ds + "] " + VmFolder(vm)), to = LocalPath("[" + vm.ds + "] " + name);
+            string ds = datastore == null ? vm.ds : datastore.Value;
+            string from = LocalPath("[" + vm.ds + "] " + VmFolder(vm)), to = LocalPath("[" + ds + "] " + name);
             if (Directory.Exists(to))
-                throw Fault("Cannot complete the operation because the file or folder [" + vm.ds + "] " + name + " already exists");
+                throw Fault("Cannot complete the operation because the file or folder [" + ds + "] " + name + " already exists");
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            return RegisterVM("[" + vm.ds + "] " + name + "/" + Path.GetFileName(vm.path), name);
+            return RegisterVM("[" + ds + "] " + name + "/" + Path.GetFileName(vm.path), name);
         }
 
         public object ReconfigVM(ManagedObjectReference mor, VirtualMachineConfigSpec spec)

@@ -32,7 +32,7 @@ namespace Vim25Api
         public ManagedObjectReference PowerOffVM_Task(ManagedObjectReference _this) { return Host.Task(delegate { return Host.SetPower(_this, VirtualMachinePowerState.poweredOff); }); }
         public ManagedObjectReference SuspendVM_Task(ManagedObjectReference _this) { return Host.Task(delegate { return Host.SetPower(_this, VirtualMachinePowerState.suspended); }); }
         public void Reload(ManagedObjectReference _this) { Host.Reload(_this); }
-        public ManagedObjectReference CloneVM_Task(ManagedObjectReference _this, ManagedObjectReference folder, string name, VirtualMachineCloneSpec spec) { return Host.Task(delegate { return Host.CloneVM(_this, name); }); }
+        public ManagedObjectReference CloneVM_Task(ManagedObjectReference _this, ManagedObjectReference folder, string name, VirtualMachineCloneSpec spec) { return Host.Task(delegate { return Host.CloneVM(_this, name, spec.location.datastore); }); }
         public ManagedObjectReference ReconfigVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec spec) { return Host.Task(delegate { return Host.ReconfigVM(_this, spec); }); }
         public ManagedObjectReference Destroy_Task(ManagedObjectReference _this) { return Host.Task(delegate { return Host.DestroyVM(_this); }); }
         public void MakeDirectory(ManagedObjectReference _this, string name, ManagedObjectReference datacenter, bool createParentDirectories, bool createParentDirectoriesSpecified) { Host.MakeDirectory(name); }

@@ -14,7 +14,7 @@ namespace Managed.Tests
         {
             Standin.SeedVm(address, "DS1", "alpha", Standin.Pattern(64 * 1024, 1));
             Standin.SeedVm(address, "DS1", "beta", Standin.Pattern(64 * 1024, 2));
-            host = Standin.Start(address, "DS1");
+            host = Standin.Start(address, "DS1", "DS2");
         }
 
         public void Dispose()
@@ -99,6 +99,9 @@ namespace Managed.Tests
                          File.ReadAllBytes(Path.Combine(folder, "alpha-copy", "alpha.vmdk")));
             Assert.False(alpha.Clone("DS1", "alpha-copy"));
             Assert.Contains("already exists", alpha.LastError());
+
+            Assert.True(alpha.Clone("DS2", "alpha-copy"));
+            Assert.True(File.Exists(Path.Combine(Standin.Folder(address, "DS2"), "alpha-copy", "alpha.vmdk")));
         }
 
         [Fact]

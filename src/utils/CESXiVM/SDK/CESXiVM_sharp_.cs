@@ -203,6 +203,9 @@ namespace Managed
 				    ManagedObjectReference parent = properties["parent"] as ManagedObjectReference;
 				    VirtualMachineRelocateSpec virtualMachineRelocateSpec = new VirtualMachineRelocateSpec();
 				    virtualMachineRelocateSpec.datastore = null;
+				    foreach(KeyValuePair<ManagedObjectReference, Dictionary<string,object>> item in CESXiUtils.EnumObjectsWithProperties(service,sc,"Datastore",new string[] {"name"}))
+					    if(item.Value["name"] as string == datastore)
+						    virtualMachineRelocateSpec.datastore = item.Key;
 				    virtualMachineRelocateSpec.disk = null;
 				    virtualMachineRelocateSpec.diskMoveType = null;
 				    virtualMachineRelocateSpec.host = null;
