@@ -63,6 +63,17 @@ namespace Managed.Tests
             return (VirtualMachineFileLayoutEx)CESXiUtils.GetProperties(service, sc, vm, new[] { "layoutEx" })["layoutEx"];
         }
 
+        // the disk library connections to a host that were never disconnected
+        private static uint Leftovers(string address)
+        {
+            vixDisk.VixDiskLibConnectParams connect = new vixDisk.VixDiskLibConnectParams();
+            connect.serverName = address;
+            connect.port = 902;
+            uint cleanedUp = 0, remaining = 0;
+            Assert.Equal(VixError.VIX_OK, vixDisk.Cleanup(ref connect, ref cleanedUp, ref remaining));
+            return cleanedUp;
+        }
+
         [Fact]
         public void ReplicateCopiesTheVm()
         {
@@ -86,6 +97,7 @@ namespace Managed.Tests
             Assert.Equal(DiskSize, Marshal.ReadInt64(perf, 874));
             Assert.Equal(DiskSize, Marshal.ReadInt64(perf, 858));
             Assert.Empty(Layout(src, targets.srcVmId).snapshot);
+            Assert.Equal(0u, Leftovers(src) + Leftovers(dst));
         }
 
         [Fact]
@@ -109,6 +121,7 @@ namespace Managed.Tests
                 Assert.True(replication.Increment(true, 1, ref context));
             Assert.Equal(2, Layout(dst, targets.dstVmId).snapshot.Length);
             Assert.Empty(Layout(src, targets.srcVmId).snapshot);
+            Assert.Equal(0u, Leftovers(src) + Leftovers(dst));
         }
 
         [Fact]
@@ -125,6 +138,7 @@ namespace Managed.Tests
             Assert.Equal("", Standin.Vm(dst, "replica").id("replica"));
             Assert.False(Directory.Exists(DstFolder));
             Assert.Empty(Layout(src, Standin.Vm(src, "vm1").id()).snapshot);
+            Assert.Equal(0u, Leftovers(src) + Leftovers(dst));
         }
     }
 }

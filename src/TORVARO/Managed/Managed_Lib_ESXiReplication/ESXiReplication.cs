@@ -212,6 +212,8 @@ namespace Managed
             if (!_srcConnected || !_dstConnected)
                 return false;
 
+            IntPtr srcDiskHandle = IntPtr.Zero;
+            IntPtr dstDiskHandle = IntPtr.Zero;
             try
             {
                 // TASK_START: получаем сведения об имени хранилища на левом хосте
@@ -549,8 +551,6 @@ namespace Managed
                 }
 
                 // Подключаемся к обоим серверам
-                IntPtr srcDiskHandle = IntPtr.Zero;
-                IntPtr dstDiskHandle = IntPtr.Zero;
 
                 vixDisk.VixDiskLibConnectParams vixParams;
                 vixParams = new vixDisk.VixDiskLibConnectParams();
@@ -830,6 +830,14 @@ namespace Managed
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                // отключаемся от обоих серверов
+                if (srcDiskHandle != IntPtr.Zero)
+                    vixDisk.Disconnect(srcDiskHandle);
+                if (dstDiskHandle != IntPtr.Zero)
+                    vixDisk.Disconnect(dstDiskHandle);
             }
             return true;
         }
@@ -1146,7 +1154,10 @@ namespace Managed
 
             err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstDiskHandle);
             if (err != VixError.VIX_OK)
+            {
+                vixDisk.Disconnect(srcDiskHandle);
                 return false;
+            }
 
             IntPtr diskMainSrc = IntPtr.Zero;
             IntPtr diskMainDst = IntPtr.Zero;
@@ -1155,7 +1166,11 @@ namespace Managed
             err = vixDisk.Open(srcDiskHandle, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
                                 ref diskMainSrc);
             if (err != VixError.VIX_OK)
+            {
+                vixDisk.Disconnect(srcDiskHandle);
+                vixDisk.Disconnect(dstDiskHandle);
                 return false;
+            }
 
             String dstPath = "[" + _dstDatastoreName + "] " + dstDiskPath;
             err = vixDisk.Open(dstDiskHandle, dstPath, 0,
@@ -1163,6 +1178,8 @@ namespace Managed
             if (err != VixError.VIX_OK)
             {
                 vixDisk.Close(diskMainSrc);
+                vixDisk.Disconnect(srcDiskHandle);
+                vixDisk.Disconnect(dstDiskHandle);
                 return false;
             }
 
@@ -1179,6 +1196,8 @@ namespace Managed
                     {
                         vixDisk.Close(diskMainSrc);
                         vixDisk.Close(diskMainDst);
+                        vixDisk.Disconnect(srcDiskHandle);
+                        vixDisk.Disconnect(dstDiskHandle);
                         return false;
                     }
 
@@ -1192,6 +1211,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
+                            vixDisk.Disconnect(srcDiskHandle);
+                            vixDisk.Disconnect(dstDiskHandle);
                             return false;
                         }
 
@@ -1200,6 +1221,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
+                            vixDisk.Disconnect(srcDiskHandle);
+                            vixDisk.Disconnect(dstDiskHandle);
                             return false;
                         }
                     }
@@ -1212,6 +1235,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
+                            vixDisk.Disconnect(srcDiskHandle);
+                            vixDisk.Disconnect(dstDiskHandle);
                             return false;
                         }
 
@@ -1221,6 +1246,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
+                            vixDisk.Disconnect(srcDiskHandle);
+                            vixDisk.Disconnect(dstDiskHandle);
                             return false;
                         }
                     }
@@ -1228,6 +1255,8 @@ namespace Managed
             }
             vixDisk.Close(diskMainSrc);
             vixDisk.Close(diskMainDst);
+            vixDisk.Disconnect(srcDiskHandle);
+            vixDisk.Disconnect(dstDiskHandle);
             
             return true;
         }
