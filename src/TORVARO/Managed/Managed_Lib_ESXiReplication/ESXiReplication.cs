@@ -216,7 +216,7 @@ namespace Managed
             IntPtr dstDiskHandle = IntPtr.Zero;
             try
             {
-                // TASK_START: получаем сведения об имени хранилища на левом хосте
+                // получаем сведения об имени хранилища на левом хосте
                 ManagedObjectReference srcVm = new ManagedObjectReference();
                 srcVm.type = "VirtualMachine";
                 srcVm.Value = srcVmId;
@@ -240,7 +240,7 @@ namespace Managed
                     CESXiUtils.GetProperties(_srcService, _srcServiceContent, _srcDatacenter, new string[] {"name"})
                         ["name"];
 
-                // TASK_START: получаем сведения об имени дата-центра и хранилища назначения
+                // получаем сведения об имени дата-центра и хранилища назначения
                 if (!String.IsNullOrEmpty(dstDatacenterName))
                 {
                     _dstDatacenterName = dstDatacenterName;
@@ -271,7 +271,6 @@ namespace Managed
                 if (!String.IsNullOrEmpty(dstDatastoreName))
                 {
                     _dstDatastoreName = dstDatastoreName;
-                    // TASK_END: получаем сведения об имени дата-центра и хранилища назначения
                     ManagedObjectReference[] dss =
                         (ManagedObjectReference[])
                         CESXiUtils.GetProperties(_dstService, _dstServiceContent, _dstDatacenter,
@@ -299,7 +298,7 @@ namespace Managed
 
                 string dstVmFolder = dstVmPath.Remove(dstVmPath.LastIndexOf('/'));
                 
-                // TASK_START: создаём каталог для виртуальной машины и копируем её конфиг
+                // создаём каталог для виртуальной машины и копируем её конфиг
                 VirtualMachineFileLayoutEx layoutEx =
                     (VirtualMachineFileLayoutEx)
                     CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
@@ -366,7 +365,7 @@ namespace Managed
                     return false;
                 }
 
-                // TASK_START: регистрируем виртуальную машину
+                // регистрируем виртуальную машину
                 ManagedObjectReference dstVmFolderObj =
                     (ManagedObjectReference)
                     CESXiUtils.GetProperties(_dstService, _dstServiceContent, _dstDatacenter, new[] {"vmFolder"})
