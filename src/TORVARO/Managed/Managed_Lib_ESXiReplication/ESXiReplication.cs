@@ -128,9 +128,9 @@ namespace Managed
                     return false;
 
                 // логинимся на сервер
-                UserSession _srcUserSession = _srcService.Login(_srcServiceContent.sessionManager, login,
+                UserSession userSession = _srcService.Login(_srcServiceContent.sessionManager, login,
                                                                 password, null);
-                if (_srcUserSession == null)
+                if (userSession == null)
                     return false;
             }
             catch (Exception)
@@ -174,9 +174,9 @@ namespace Managed
                     return false;
 
                 // логинимся на сервер
-                UserSession _dstUserSession = _dstService.Login(_dstServiceContent.sessionManager, login,
+                UserSession userSession = _dstService.Login(_dstServiceContent.sessionManager, login,
                                                                 password, null);
-                if (_dstUserSession == null)
+                if (userSession == null)
                     return false;
             }
             catch (Exception)
@@ -212,8 +212,8 @@ namespace Managed
             if (!_srcConnected || !_dstConnected)
                 return false;
 
-            IntPtr srcDiskHandle = IntPtr.Zero;
-            IntPtr dstDiskHandle = IntPtr.Zero;
+            IntPtr srcConnection = IntPtr.Zero;
+            IntPtr dstConnection = IntPtr.Zero;
             try
             {
                 // получаем сведения об имени хранилища на левом хосте
@@ -226,10 +226,10 @@ namespace Managed
                                              new[] {"storage.perDatastoreUsage"})["storage.perDatastoreUsage"];
                 _srcDatastore = usages[0].datastore;
                 
-                ManagedObjectReference mager = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
+                ManagedObjectReference srcVmFolderObj = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
                                              new[] { "parent" })["parent"];
                 _srcDatacenter = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent,
-                                                                                    mager, new[] { "parent" })
+                                                                                    srcVmFolderObj, new[] { "parent" })
                     ["parent"];
                 _srcDatastoreName =
                     (string)
@@ -388,12 +388,12 @@ namespace Managed
                               ["resourcePool"];
 
                 // регистрируем вновь созданную машину
-                ManagedObjectReference dstTask =
+                ManagedObjectReference task =
                     _dstService.RegisterVM_Task(dstVmFolderObj, "[" + _dstDatastoreName + "] " + dstVmPath,
                                                 dstVmName, false, dstResourcePool, dstHosts[0]);
-                Object ProperyValue = null;
-                TaskInfoState ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, dstTask,
-                                                                        ref ProperyValue);
+                Object taskResult = null;
+                TaskInfoState ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, task,
+                                                                        ref taskResult);
 
                 // случай неудачной регистрации
                 if (ret == TaskInfoState.error)
@@ -401,7 +401,7 @@ namespace Managed
                     DatastoreDeleteFolder(_dstService, _dstServiceContent, _dstDatastore, dstVmFolder);
                     return false;
                 }
-                ManagedObjectReference retVm = (ManagedObjectReference)ProperyValue;
+                ManagedObjectReference retVm = (ManagedObjectReference)taskResult;
 
                 // если нужен контекст, то включаем для исходной машины трекинг изменений
                 if (needContext)
@@ -409,25 +409,25 @@ namespace Managed
                     VirtualMachineConfigSpec vmspec = new VirtualMachineConfigSpec();
                     vmspec.changeTrackingEnabled = true;
                     vmspec.changeTrackingEnabledSpecified = true;
-                    dstTask = _srcService.ReconfigVM_Task(srcVm, vmspec);
+                    task = _srcService.ReconfigVM_Task(srcVm, vmspec);
 
                     // ждём завершения задачи
-                    ProperyValue = null;
-                    ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, dstTask,
-                                                            ref ProperyValue);
+                    taskResult = null;
+                    ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, task,
+                                                            ref taskResult);
 
 
                 }
 
                 // создаём снапшот
-                VirtualMachineFileLayoutEx layoutExDst =
+                VirtualMachineFileLayoutEx layoutExBeforeSnapshot =
                     (VirtualMachineFileLayoutEx)
                     CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
                                                 new[] { "layoutEx" })["layoutEx"];
 
-                dstTask = _srcService.CreateSnapshot_Task(srcVm, "Arkady", "4otkiy snapshot", false, true);
-                ProperyValue = null;
-                ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, dstTask, ref ProperyValue);
+                task = _srcService.CreateSnapshot_Task(srcVm, "Arkady", "4otkiy snapshot", false, true);
+                taskResult = null;
+                ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, task, ref taskResult);
                 // если при создании снапшота произошла ошибка, то...
                 if (ret == TaskInfoState.error)
                 {
@@ -439,7 +439,7 @@ namespace Managed
                 }
 
                 // получаем ссылку на снапшот
-                ManagedObjectReference snapshotRef = (ManagedObjectReference) ProperyValue;
+                ManagedObjectReference snapshotRef = (ManagedObjectReference) taskResult;
                 List<string> sourcePaths = new List<string>();
                 List<string> destPaths = new List<string>();
                 // заполняем данные контекста инкрементации
@@ -491,12 +491,12 @@ namespace Managed
                                 {
                                     if (device.key == disk.key)
                                     {
-                                        VirtualDiskFlatVer2BackingInfo fields =
+                                        VirtualDiskFlatVer2BackingInfo backing =
                                             (VirtualDiskFlatVer2BackingInfo)device.backing;
-                                        diskChangeId = fields.changeId;
+                                        diskChangeId = backing.changeId;
 
-                                        VirtualDisk fieldsGen = (VirtualDisk)device;
-                                        perf.SourceInfo.ullTotalBytes += (ulong)(fieldsGen.capacityInKB * 1024);
+                                        VirtualDisk virtualDisk = (VirtualDisk)device;
+                                        perf.SourceInfo.ullTotalBytes += (ulong)(virtualDisk.capacityInKB * 1024);
                                         break;
                                     }
                                 }
@@ -511,12 +511,12 @@ namespace Managed
                             String srcDiskPath = layoutEx.file[disk.chain[disk.chain.Length - 1].fileKey[0]].name;
                             sourcePaths.Add(srcDiskPath);
 
-                            foreach (VirtualMachineFileLayoutExDiskLayout dstDisk in layoutExDst.disk)
+                            foreach (VirtualMachineFileLayoutExDiskLayout diskBeforeSnapshot in layoutExBeforeSnapshot.disk)
                             {
-                                if (disk.key == dstDisk.key)
+                                if (disk.key == diskBeforeSnapshot.key)
                                 {
                                     String dstDiskPath =
-                                        layoutExDst.file[dstDisk.chain[dstDisk.chain.Length - 1].fileKey[0]].name;
+                                        layoutExBeforeSnapshot.file[diskBeforeSnapshot.chain[diskBeforeSnapshot.chain.Length - 1].fileKey[0]].name;
                                     String dstFldName = dstVmPath.Remove(dstVmPath.LastIndexOf('/'));
                                     String dstFileName = dstDiskPath.Substring(dstDiskPath.LastIndexOf('/') + 1);
                                     destPaths.Add(dstFldName + @"/" + dstFileName);
@@ -563,7 +563,7 @@ namespace Managed
                 vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
                 vixParams.vmxSpec = path + @"?dcPath=" + _srcDatacenterName + @"&dsName=" + _srcDatastoreName;
 
-                VixError err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcDiskHandle);
+                VixError err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcConnection);
                 if (err != VixError.VIX_OK)
                 {
                     _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -581,7 +581,7 @@ namespace Managed
                 // (логично, не так ли?)
                 vixParams2.vmxSpec = dstVmPath + @"?dcPath=" + _dstDatacenterName + @"&dsName=" + _dstDatastoreName;
 
-                err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstDiskHandle);
+                err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstConnection);
                 if (err != VixError.VIX_OK)
                 {
                     _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -594,7 +594,7 @@ namespace Managed
                 {
                     IntPtr diskMainSrc = IntPtr.Zero;
                     IntPtr diskMainDst = IntPtr.Zero;
-                    err = vixDisk.Open(srcDiskHandle, sourcePaths[i],
+                    err = vixDisk.Open(srcConnection, sourcePaths[i],
                                         (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskMainSrc);
                     if (err != VixError.VIX_OK)
                     {
@@ -625,7 +625,7 @@ namespace Managed
                     
                     try
                     {
-                        dstTask = _dstService.CreateVirtualDisk_Task(_dstServiceContent.virtualDiskManager,
+                        task = _dstService.CreateVirtualDisk_Task(_dstServiceContent.virtualDiskManager,
                                                                 "[" + _dstDatastoreName + "] " + destPaths[i],
                                                                 _dstDatacenter, vSpec);
                     }
@@ -633,14 +633,14 @@ namespace Managed
                     {
                         if (_dstService.Login(_dstServiceContent.sessionManager, _dstLogin, _dstPassword, null) !=
                             null)
-                            dstTask = _dstService.CreateVirtualDisk_Task(_dstServiceContent.virtualDiskManager,
+                            task = _dstService.CreateVirtualDisk_Task(_dstServiceContent.virtualDiskManager,
                                                                     "[" + _dstDatastoreName + "] " + destPaths[i],
                                                                     _dstDatacenter, vSpec);
                         
                     }
 
-                    ProperyValue = null;
-                    ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, dstTask, ref ProperyValue);
+                    taskResult = null;
+                    ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, task, ref taskResult);
                     // данные о диске на удалённом сервере
                     if (ret == TaskInfoState.error)
                     {
@@ -680,7 +680,7 @@ namespace Managed
 
                     // диск, принимающий данные, пропишем ниже (точнее - его голову)
                     // открываем диск
-                    err = vixDisk.Open(dstDiskHandle, "[" + _dstDatastoreName + "] " + destPaths[i],
+                    err = vixDisk.Open(dstConnection, "[" + _dstDatastoreName + "] " + destPaths[i],
                         0, ref diskMainDst);
 
 
@@ -815,14 +815,14 @@ namespace Managed
                                                    Marshal.SizeOf(typeof (DiskIncrementationContext))*rContext.disksInfo.Length);
                     Marshal.WriteInt32(context, rContext.disksInfo.Length);
 
-                    IntPtr shf = new IntPtr(context.ToInt64() + 4);
+                    IntPtr shift = new IntPtr(context.ToInt64() + 4);
                     // записываем контекст в массив байт
-                    Marshal.StructureToPtr(rContext.targets, shf, false);
-                    shf = new IntPtr(shf.ToInt64() + Marshal.SizeOf(rContext.targets));
+                    Marshal.StructureToPtr(rContext.targets, shift, false);
+                    shift = new IntPtr(shift.ToInt64() + Marshal.SizeOf(rContext.targets));
                     foreach (DiskIncrementationContext cont in rContext.disksInfo)
                     {
-                        Marshal.StructureToPtr(cont, shf, false);
-                        shf = new IntPtr(shf.ToInt64() + Marshal.SizeOf(cont));
+                        Marshal.StructureToPtr(cont, shift, false);
+                        shift = new IntPtr(shift.ToInt64() + Marshal.SizeOf(cont));
                     }
                 }
             }
@@ -833,10 +833,10 @@ namespace Managed
             finally
             {
                 // отключаемся от обоих серверов
-                if (srcDiskHandle != IntPtr.Zero)
-                    vixDisk.Disconnect(srcDiskHandle);
-                if (dstDiskHandle != IntPtr.Zero)
-                    vixDisk.Disconnect(dstDiskHandle);
+                if (srcConnection != IntPtr.Zero)
+                    vixDisk.Disconnect(srcConnection);
+                if (dstConnection != IntPtr.Zero)
+                    vixDisk.Disconnect(dstConnection);
             }
             return true;
         }
@@ -902,10 +902,10 @@ namespace Managed
             CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
                                      new[] { "datastore" })["datastore"])[0];
 
-            ManagedObjectReference mager = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
+            ManagedObjectReference srcVmFolderObj = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent, srcVm,
                                          new[] { "parent" })["parent"];
             _srcDatacenter = (ManagedObjectReference)CESXiUtils.GetProperties(_srcService, _srcServiceContent,
-                                                                                mager, new[] { "parent" })
+                                                                                srcVmFolderObj, new[] { "parent" })
                 ["parent"];
             _srcDatastoreName =
                 (string)
@@ -922,10 +922,10 @@ namespace Managed
             CESXiUtils.GetProperties(_dstService, _dstServiceContent, dstVm,
                                      new[] { "datastore" })["datastore"])[0];
 
-            ManagedObjectReference mager2 = (ManagedObjectReference)CESXiUtils.GetProperties(_dstService, _dstServiceContent, dstVm,
+            ManagedObjectReference dstVmFolderObj = (ManagedObjectReference)CESXiUtils.GetProperties(_dstService, _dstServiceContent, dstVm,
                                          new[] { "parent" })["parent"];
             _dstDatacenter = (ManagedObjectReference)CESXiUtils.GetProperties(_dstService, _dstServiceContent,
-                                                                                mager2, new[] { "parent" })
+                                                                                dstVmFolderObj, new[] { "parent" })
                 ["parent"];
             _dstDatastoreName =
                 (string)
@@ -936,15 +936,15 @@ namespace Managed
                 CESXiUtils.GetProperties(_dstService, _dstServiceContent, _dstDatacenter, new string[] { "name" })
                     ["name"];
 
-            ManagedObjectReference srcSnapshot = _srcService.CreateSnapshot_Task(srcVm, "Arkady", "4otkiy snapshot", false, true);
-            Object ProperyValue = null;
-            TaskInfoState ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, srcSnapshot,
-                                                                    ref ProperyValue);
+            ManagedObjectReference task = _srcService.CreateSnapshot_Task(srcVm, "Arkady", "4otkiy snapshot", false, true);
+            Object taskResult = null;
+            TaskInfoState ret = CESXiUtils.WaitForTaskCompletion(_srcService, _srcServiceContent, task,
+                                                                    ref taskResult);
 
             if (ret == TaskInfoState.error)
                 return false;
 
-            ManagedObjectReference ourSrcSnapshot = (ManagedObjectReference)ProperyValue;
+            ManagedObjectReference ourSrcSnapshot = (ManagedObjectReference)taskResult;
 
             // создаём снапшот, если была включена соответствующая опция
             if (createSnapshot)
@@ -963,16 +963,16 @@ namespace Managed
                 {
                     for (int i = 0; i < layout.snapshot.Length - snapshotMaxCount; ++i)
                     {
-                        srcSnapshot = _dstService.RemoveSnapshot_Task(layout.snapshot[i].key, false, false, false);
-                        ProperyValue = null;
-                        ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, srcSnapshot,
-                                                                ref ProperyValue);
+                        task = _dstService.RemoveSnapshot_Task(layout.snapshot[i].key, false, false, false);
+                        taskResult = null;
+                        ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, task,
+                                                                ref taskResult);
                     }
                 }
 
-                srcSnapshot = _dstService.CreateSnapshot_Task(dstVm, "Zinovy", "4otkiy snapshot", false, true);
-                ProperyValue = null;
-                ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, srcSnapshot, ref ProperyValue);
+                task = _dstService.CreateSnapshot_Task(dstVm, "Zinovy", "4otkiy snapshot", false, true);
+                taskResult = null;
+                ret = CESXiUtils.WaitForTaskCompletion(_dstService, _dstServiceContent, task, ref taskResult);
                 if (ret == TaskInfoState.error)
                 {
                     _srcService.RemoveSnapshot_Task(ourSrcSnapshot, false, false, false);
@@ -1075,9 +1075,9 @@ namespace Managed
                             VirtualDevice dev = device;
                             if (dev.key == layoutDisk.key)
                             {
-                                VirtualDiskFlatVer2BackingInfo fields =
+                                VirtualDiskFlatVer2BackingInfo backing =
                                     (VirtualDiskFlatVer2BackingInfo)dev.backing;
-                                diskChangeId = fields.changeId;
+                                diskChangeId = backing.changeId;
                                 break;
                             }
                         }
@@ -1125,8 +1125,8 @@ namespace Managed
         {
             // это метод помощник Increment, поэтому проверки на соединение здесь нет
             VixError err;
-            IntPtr srcDiskHandle = IntPtr.Zero;
-            IntPtr dstDiskHandle = IntPtr.Zero;
+            IntPtr srcConnection = IntPtr.Zero;
+            IntPtr dstConnection = IntPtr.Zero;
 
             vixDisk.VixDiskLibConnectParams vixParams;
             vixParams = new vixDisk.VixDiskLibConnectParams();
@@ -1140,7 +1140,7 @@ namespace Managed
             vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
             vixParams.vmxSpec = null;
 
-            err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcDiskHandle);
+            err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcConnection);
             if (err != VixError.VIX_OK)
                 return false;
 
@@ -1151,10 +1151,10 @@ namespace Managed
             vixParams2.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
             vixParams2.vmxSpec = null;
 
-            err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstDiskHandle);
+            err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstConnection);
             if (err != VixError.VIX_OK)
             {
-                vixDisk.Disconnect(srcDiskHandle);
+                vixDisk.Disconnect(srcConnection);
                 return false;
             }
 
@@ -1162,23 +1162,23 @@ namespace Managed
             IntPtr diskMainDst = IntPtr.Zero;
 
             String srcPath = "[" + _srcDatastoreName + "] " + srcDiskPath;
-            err = vixDisk.Open(srcDiskHandle, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
+            err = vixDisk.Open(srcConnection, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
                                 ref diskMainSrc);
             if (err != VixError.VIX_OK)
             {
-                vixDisk.Disconnect(srcDiskHandle);
-                vixDisk.Disconnect(dstDiskHandle);
+                vixDisk.Disconnect(srcConnection);
+                vixDisk.Disconnect(dstConnection);
                 return false;
             }
 
             String dstPath = "[" + _dstDatastoreName + "] " + dstDiskPath;
-            err = vixDisk.Open(dstDiskHandle, dstPath, 0,
+            err = vixDisk.Open(dstConnection, dstPath, 0,
                                 ref diskMainDst);
             if (err != VixError.VIX_OK)
             {
                 vixDisk.Close(diskMainSrc);
-                vixDisk.Disconnect(srcDiskHandle);
-                vixDisk.Disconnect(dstDiskHandle);
+                vixDisk.Disconnect(srcConnection);
+                vixDisk.Disconnect(dstConnection);
                 return false;
             }
 
@@ -1195,8 +1195,8 @@ namespace Managed
                     {
                         vixDisk.Close(diskMainSrc);
                         vixDisk.Close(diskMainDst);
-                        vixDisk.Disconnect(srcDiskHandle);
-                        vixDisk.Disconnect(dstDiskHandle);
+                        vixDisk.Disconnect(srcConnection);
+                        vixDisk.Disconnect(dstConnection);
                         return false;
                     }
 
@@ -1210,8 +1210,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
-                            vixDisk.Disconnect(srcDiskHandle);
-                            vixDisk.Disconnect(dstDiskHandle);
+                            vixDisk.Disconnect(srcConnection);
+                            vixDisk.Disconnect(dstConnection);
                             return false;
                         }
 
@@ -1220,8 +1220,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
-                            vixDisk.Disconnect(srcDiskHandle);
-                            vixDisk.Disconnect(dstDiskHandle);
+                            vixDisk.Disconnect(srcConnection);
+                            vixDisk.Disconnect(dstConnection);
                             return false;
                         }
                     }
@@ -1234,8 +1234,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
-                            vixDisk.Disconnect(srcDiskHandle);
-                            vixDisk.Disconnect(dstDiskHandle);
+                            vixDisk.Disconnect(srcConnection);
+                            vixDisk.Disconnect(dstConnection);
                             return false;
                         }
 
@@ -1245,8 +1245,8 @@ namespace Managed
                         {
                             vixDisk.Close(diskMainSrc);
                             vixDisk.Close(diskMainDst);
-                            vixDisk.Disconnect(srcDiskHandle);
-                            vixDisk.Disconnect(dstDiskHandle);
+                            vixDisk.Disconnect(srcConnection);
+                            vixDisk.Disconnect(dstConnection);
                             return false;
                         }
                     }
@@ -1254,8 +1254,8 @@ namespace Managed
             }
             vixDisk.Close(diskMainSrc);
             vixDisk.Close(diskMainDst);
-            vixDisk.Disconnect(srcDiskHandle);
-            vixDisk.Disconnect(dstDiskHandle);
+            vixDisk.Disconnect(srcConnection);
+            vixDisk.Disconnect(dstConnection);
             
             return true;
         }
