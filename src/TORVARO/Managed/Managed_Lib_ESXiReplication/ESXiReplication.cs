@@ -595,7 +595,7 @@ namespace Managed
                     IntPtr diskMainSrc = IntPtr.Zero;
                     IntPtr diskMainDst = IntPtr.Zero;
                     err = vixDisk.Open(srcConnection, sourcePaths[i],
-                                        (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskMainSrc);
+                                        vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY, ref diskMainSrc);
                     if (err != VixError.VIX_OK)
                     {
                         _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -673,9 +673,7 @@ namespace Managed
                             DatastoreDeleteFolder(_dstService, _dstServiceContent, _dstDatastore, dstVmFolder);
                             return false;
                         }
-                        DiskIncrementationContext diskCtx = rContext.disksInfo[i];
-                        diskCtx.dstKey = retKey;
-                        rContext.disksInfo[i] = diskCtx;
+                        rContext.disksInfo[i].dstKey = retKey;
                     }
 
                     // диск, принимающий данные, пропишем ниже (точнее - его голову)
@@ -719,7 +717,7 @@ namespace Managed
                                 return true;
                             }
                         }
-                        ulong startSec = ((ulong)j * count) / 512;
+                        ulong startSec = (j * count) / 512;
                         ulong numSec = count / 512;
                         err = vixDisk.Read(diskMainSrc, startSec, numSec, buffer);
                         if (err != VixError.VIX_OK)
@@ -1041,8 +1039,7 @@ namespace Managed
                 srcDiskPath = srcDiskPath.Substring(srcDiskPath.LastIndexOf("] ") + 2);
                 dstDiskPath = dstDiskPath.Substring(dstDiskPath.LastIndexOf("] ") + 2);
 
-                bool apres = ApplyDiskChangeInfo(srcDiskPath, dstDiskPath, dciInfo);
-                if (!apres)
+                if (!ApplyDiskChangeInfo(srcDiskPath, dstDiskPath, dciInfo))
                 {
                     _srcService.RemoveSnapshot_Task(ourSrcSnapshot, false, false, false);
                     return false;
@@ -1072,11 +1069,10 @@ namespace Managed
                         String diskChangeId = "";
                         foreach (VirtualDevice device in hardware.device)
                         {
-                            VirtualDevice dev = device;
-                            if (dev.key == layoutDisk.key)
+                            if (device.key == layoutDisk.key)
                             {
                                 VirtualDiskFlatVer2BackingInfo backing =
-                                    (VirtualDiskFlatVer2BackingInfo)dev.backing;
+                                    (VirtualDiskFlatVer2BackingInfo)device.backing;
                                 diskChangeId = backing.changeId;
                                 break;
                             }
@@ -1162,7 +1158,7 @@ namespace Managed
             IntPtr diskMainDst = IntPtr.Zero;
 
             String srcPath = "[" + _srcDatastoreName + "] " + srcDiskPath;
-            err = vixDisk.Open(srcConnection, srcPath, (uint)vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
+            err = vixDisk.Open(srcConnection, srcPath, vixDisk.VIXDISKLIB_FLAG_OPEN_READ_ONLY,
                                 ref diskMainSrc);
             if (err != VixError.VIX_OK)
             {

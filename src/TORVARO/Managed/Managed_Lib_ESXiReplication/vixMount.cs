@@ -66,8 +66,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_MountVolume(volumeHandle, ro);
-                return err;
+                return VixMntapi_MountVolume(volumeHandle, ro);
             }
         }
 
@@ -75,8 +74,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_DismountVolume(volumeHandle, force);
-                return err;
+                return VixMntapi_DismountVolume(volumeHandle, force);
             }
         }
 
@@ -84,8 +82,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_GetDiskSetInfo(diskSetHandle, ref diskSetInfo);
-                return err;
+                return VixMntapi_GetDiskSetInfo(diskSetHandle, ref diskSetInfo);
             }
         }
 
@@ -101,8 +98,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_GetVolumeInfo(volumeHandle, ref info);
-                return err;
+                return VixMntapi_GetVolumeInfo(volumeHandle, ref info);
             }
         }
         public static void FreeVolumeInfo(System.IntPtr volumeInfo)
@@ -125,8 +121,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_GetOsInfo(diskSet, ref info);
-                return err;
+                return VixMntapi_GetOsInfo(diskSet, ref info);
             }
         }
 
@@ -142,8 +137,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_GetVolumeHandles(diskSet, ref numberOfVolumes, ref volumeHandles);
-                return err;
+                return VixMntapi_GetVolumeHandles(diskSet, ref numberOfVolumes, ref volumeHandles);
             }
         }
 
@@ -151,8 +145,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_OpenDiskSet(diskHandles, numberOfDisks, openMode, ref diskset);
-                return err;
+                return VixMntapi_OpenDiskSet(diskHandles, numberOfDisks, openMode, ref diskset);
             }
         }
 
@@ -160,8 +153,7 @@ namespace Managed
         {
             lock (typeof(vixMount))
             {
-                VixError err = VixMntapi_CloseDiskSet(diskset);
-                return err;
+                return VixMntapi_CloseDiskSet(diskset);
             }
         }
 

@@ -239,7 +239,7 @@ namespace Managed
 		    VmInfo? vminfo = QueryVmInfo();
 		    if(vminfo != null)
 			    return vminfo.Value.CBT;
-		    return (CBTState)CBTState.CBT_Unknown;
+		    return CBTState.CBT_Unknown;
 	    }
 	
 	    public bool SetCBT(bool bOn) 
@@ -509,8 +509,7 @@ namespace Managed
 
 				    client.Credentials = net_creds;
 
-				    byte[] response = client.DownloadData(url);
-				    return response;
+				    return client.DownloadData(url);
 			    }
 
 			    return null;
