@@ -617,7 +617,7 @@ namespace Managed
                         (vixDisk.VixDiskLibInfo)
                         Marshal.PtrToStructure(diskMainInfoSrc, typeof (vixDisk.VixDiskLibInfo));
                     // создаём новый vmdk-диск на новом хосте
-                    ulong newDiskCap = sourceDiskInfo.capacity * 512;
+                    ulong newDiskCap = sourceDiskInfo.capacity * vixDisk.VIXDISKLIB_SECTOR_SIZE;
                     FileBackedVirtualDiskSpec vSpec = new FileBackedVirtualDiskSpec();
                     vSpec.adapterType = @"lsiLogic";
                     vSpec.diskType = @"preallocated";
@@ -692,7 +692,7 @@ namespace Managed
                     }
 
                     ulong count = 1024 * 1024;
-                    byte[] buffer = new byte[count + 512];
+                    byte[] buffer = new byte[count + vixDisk.VIXDISKLIB_SECTOR_SIZE];
                     if (buffer == null)
                     {
                         vixDisk.Close(diskMainSrc);
@@ -717,8 +717,8 @@ namespace Managed
                                 return true;
                             }
                         }
-                        ulong startSec = (j * count) / 512;
-                        ulong numSec = count / 512;
+                        ulong startSec = (j * count) / vixDisk.VIXDISKLIB_SECTOR_SIZE;
+                        ulong numSec = count / vixDisk.VIXDISKLIB_SECTOR_SIZE;
                         err = vixDisk.Read(diskMainSrc, startSec, numSec, buffer);
                         if (err != VixError.VIX_OK)
                         {
@@ -752,8 +752,8 @@ namespace Managed
                     // обрабатываем остаток от деления размера диска на размер буфера
                     if (newDiskCap % count > 0)
                     {
-                        err = vixDisk.Read(diskMainSrc, (newDiskCap - (newDiskCap % count)) / 512,
-                                            (newDiskCap % count) / 512,
+                        err = vixDisk.Read(diskMainSrc, (newDiskCap - (newDiskCap % count)) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
+                                            (newDiskCap % count) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
                                             buffer);
                         if (err != VixError.VIX_OK)
                         {
@@ -764,8 +764,8 @@ namespace Managed
                             DatastoreDeleteFolder(_dstService, _dstServiceContent, _dstDatastore, dstVmFolder);
                             return false;
                         }
-                        err = vixDisk.Write(diskMainDst, (newDiskCap - (newDiskCap % count)) / 512,
-                                            (newDiskCap % count) / 512,
+                        err = vixDisk.Write(diskMainDst, (newDiskCap - (newDiskCap % count)) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
+                                            (newDiskCap % count) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
                                             buffer);
                         if (err != VixError.VIX_OK)
                         {
@@ -1186,7 +1186,7 @@ namespace Managed
                     ulong changedStart = (ulong) changeInfo.changedArea[i].start;
 
                     ulong count = 1024*1024;
-                    byte[] buffer = new byte[count + 512];
+                    byte[] buffer = new byte[count + vixDisk.VIXDISKLIB_SECTOR_SIZE];
                     if (buffer == null)
                     {
                         vixDisk.Close(diskMainSrc);
@@ -1198,8 +1198,8 @@ namespace Managed
 
                     for (ulong j = 0; j < changedLength / count; ++j)
                     {
-                        ulong startSec = (changedStart + j * count) / 512;
-                        ulong numSec = count / 512;
+                        ulong startSec = (changedStart + j * count) / vixDisk.VIXDISKLIB_SECTOR_SIZE;
+                        ulong numSec = count / vixDisk.VIXDISKLIB_SECTOR_SIZE;
 
                         err = vixDisk.Read(diskMainSrc, startSec, numSec, buffer);
                         if (err != VixError.VIX_OK)
@@ -1224,8 +1224,8 @@ namespace Managed
                     // обрабатываем остаток от деления размера диска на размер буфера
                     if (changedLength % count != 0)
                     {
-                        err = vixDisk.Read(diskMainSrc, (changedStart + (changedLength - changedLength % count)) / 512,
-                                            (changedLength % count) / 512, buffer);
+                        err = vixDisk.Read(diskMainSrc, (changedStart + (changedLength - changedLength % count)) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
+                                            (changedLength % count) / vixDisk.VIXDISKLIB_SECTOR_SIZE, buffer);
                         if (err != VixError.VIX_OK)
                         {
                             vixDisk.Close(diskMainSrc);
@@ -1235,8 +1235,8 @@ namespace Managed
                             return false;
                         }
 
-                        err = vixDisk.Write(diskMainDst, (changedStart + (changedLength - changedLength % count)) / 512,
-                                            (changedLength % count) / 512, buffer);
+                        err = vixDisk.Write(diskMainDst, (changedStart + (changedLength - changedLength % count)) / vixDisk.VIXDISKLIB_SECTOR_SIZE,
+                                            (changedLength % count) / vixDisk.VIXDISKLIB_SECTOR_SIZE, buffer);
                         if (err != VixError.VIX_OK)
                         {
                             vixDisk.Close(diskMainSrc);
