@@ -526,13 +526,13 @@ namespace Managed
 	    {
 		    try
 		    {
-			    Dictionary<ManagedObjectReference,Dictionary<string,object>> dataceneters = CESXiUtils.EnumObjectsWithProperties(service,sc,"Datacenter",new string[] {"name", "vmFolder"});
+			    Dictionary<ManagedObjectReference,Dictionary<string,object>> datacenters = CESXiUtils.EnumObjectsWithProperties(service,sc,"Datacenter",new string[] {"name", "vmFolder"});
 			    Dictionary<ManagedObjectReference,Dictionary<string,object>> datastores = CESXiUtils.EnumObjectsWithProperties(service,sc,"Datastore",new string[]{"name","summary"});
 			    string datacenter = "";
 			    ManagedObjectReference datacenterMoRef = null;
 			    ManagedObjectReference datacenterVmFolderMoRef = null;
 
-			    foreach(System.Collections.Generic.KeyValuePair<ManagedObjectReference, System.Collections.Generic.Dictionary<string, object>> pair in dataceneters)
+			    foreach(System.Collections.Generic.KeyValuePair<ManagedObjectReference, System.Collections.Generic.Dictionary<string, object>> pair in datacenters)
 			    {
 				    datacenterMoRef = pair.Key;
 				    datacenter = pair.Value["name"] as string;
@@ -597,9 +597,9 @@ namespace Managed
 			    if(resourcePoolMoRef == null)
 				    throw new Exception("Couldn't find any resource pools");
 			
-			    string moref = string.Format("[{0}] {1}", datastore, config_name);
+			    string config_path = string.Format("[{0}] {1}", datastore, config_name);
 			
-			    ManagedObjectReference task = service.RegisterVM_Task(datacenterVmFolderMoRef, moref, machine_name, false, resourcePoolMoRef, null);
+			    ManagedObjectReference task = service.RegisterVM_Task(datacenterVmFolderMoRef, config_path, machine_name, false, resourcePoolMoRef, null);
 			
 			    object taskInfo = null;
 			    TaskInfoState state = CESXiUtils.WaitForTaskCompletion(service,sc,task,ref taskInfo);
