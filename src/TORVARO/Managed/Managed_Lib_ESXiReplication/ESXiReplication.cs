@@ -321,7 +321,7 @@ namespace Managed
                         ++configStart;
                     path = path.Substring(configStart);
 
-                    string url = "https://" + _srcIp + "/folder/" + HttpUtility.UrlEncode(path) +
+                    string srcConfigUrl = "https://" + _srcIp + "/folder/" + HttpUtility.UrlEncode(path) +
                                     "?dcPath=" + HttpUtility.UrlEncode(_srcDatacenterName) +
                                     "&dsName=" + HttpUtility.UrlEncode(_srcDatastoreName);
 
@@ -330,7 +330,7 @@ namespace Managed
                     if (client == null)
                         return false;
                     client.Credentials = new NetworkCredential(_srcLogin, _srcPassword);
-                    var iStream = new System.IO.StreamReader(client.OpenRead(url));
+                    var iStream = new System.IO.StreamReader(client.OpenRead(srcConfigUrl));
                     if (iStream == null)
                         return false;
 
@@ -347,10 +347,10 @@ namespace Managed
 
                     // запись редактированного файла конфигурации
                     client.Credentials = new NetworkCredential(_dstLogin, _dstPassword);
-                    String url1 = "https://" + _dstIp + "/folder/" + HttpUtility.UrlEncode(dstVmPath) +
+                    String dstConfigUrl = "https://" + _dstIp + "/folder/" + HttpUtility.UrlEncode(dstVmPath) +
                                     "?dcPath=" + HttpUtility.UrlEncode(_dstDatacenterName) +
                                     "&dsName=" + HttpUtility.UrlEncode(_dstDatastoreName);
-                    var oStream = new System.IO.StreamWriter(client.OpenWrite(url1, @"PUT"));
+                    var oStream = new System.IO.StreamWriter(client.OpenWrite(dstConfigUrl, @"PUT"));
 
                     if (oStream == null)
                         return false;
@@ -551,19 +551,19 @@ namespace Managed
 
                 // Подключаемся к обоим серверам
 
-                vixDisk.VixDiskLibConnectParams vixParams;
-                vixParams = new vixDisk.VixDiskLibConnectParams();
-                vixDisk.VixDiskLibConnectParams vixParams2;
-                vixParams2 = new vixDisk.VixDiskLibConnectParams();
+                vixDisk.VixDiskLibConnectParams srcVixParams;
+                srcVixParams = new vixDisk.VixDiskLibConnectParams();
+                vixDisk.VixDiskLibConnectParams dstVixParams;
+                dstVixParams = new vixDisk.VixDiskLibConnectParams();
 
-                vixParams.serverName = _srcIp;
-                vixParams.creds.uid.userName = _srcLogin;
-                vixParams.creds.uid.password = _srcPassword;
-                vixParams.port = 902;
-                vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
-                vixParams.vmxSpec = path + @"?dcPath=" + _srcDatacenterName + @"&dsName=" + _srcDatastoreName;
+                srcVixParams.serverName = _srcIp;
+                srcVixParams.creds.uid.userName = _srcLogin;
+                srcVixParams.creds.uid.password = _srcPassword;
+                srcVixParams.port = 902;
+                srcVixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
+                srcVixParams.vmxSpec = path + @"?dcPath=" + _srcDatacenterName + @"&dsName=" + _srcDatastoreName;
 
-                VixError err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcConnection);
+                VixError err = vixDisk.ConnectEx(ref srcVixParams, false, null, null, ref srcConnection);
                 if (err != VixError.VIX_OK)
                 {
                     _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -572,16 +572,16 @@ namespace Managed
                     return false;
                 }
 
-                vixParams2.serverName = _dstIp;
-                vixParams2.creds.uid.userName = _dstLogin;
-                vixParams2.creds.uid.password = _dstPassword;
-                vixParams2.port = 902;
-                vixParams2.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
+                dstVixParams.serverName = _dstIp;
+                dstVixParams.creds.uid.userName = _dstLogin;
+                dstVixParams.creds.uid.password = _dstPassword;
+                dstVixParams.port = 902;
+                dstVixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
                 // так как мы создали новый каталог для ВМ, то vmx-файл у нас будет в нём
                 // (логично, не так ли?)
-                vixParams2.vmxSpec = dstVmPath + @"?dcPath=" + _dstDatacenterName + @"&dsName=" + _dstDatastoreName;
+                dstVixParams.vmxSpec = dstVmPath + @"?dcPath=" + _dstDatacenterName + @"&dsName=" + _dstDatastoreName;
 
-                err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstConnection);
+                err = vixDisk.ConnectEx(ref dstVixParams, false, null, null, ref dstConnection);
                 if (err != VixError.VIX_OK)
                 {
                     _srcService.RemoveSnapshot_Task(snapshotRef, false, false, false);
@@ -653,15 +653,15 @@ namespace Managed
                     _dstService.RefreshStorageInfo(retVm);
                     if (needContext)
                     {
-                        VirtualMachineFileLayoutEx layoutExDst2 =
+                        VirtualMachineFileLayoutEx dstLayoutEx =
                         (VirtualMachineFileLayoutEx)
                         CESXiUtils.GetProperties(_dstService, _dstServiceContent, retVm, new[] { "layoutEx" })["layoutEx"];
 
                         int retKey = -1;
-                        foreach (VirtualMachineFileLayoutExDiskLayout dl in layoutExDst2.disk)
+                        foreach (VirtualMachineFileLayoutExDiskLayout dl in dstLayoutEx.disk)
                         {
                             if (dl.chain != null &&
-                                layoutExDst2.file[dl.chain[dl.chain.Length-1].fileKey[0]].name.Contains(destPaths[i]))
+                                dstLayoutEx.file[dl.chain[dl.chain.Length-1].fileKey[0]].name.Contains(destPaths[i]))
                                 retKey = dl.key;
                         }
 
@@ -1124,30 +1124,30 @@ namespace Managed
             IntPtr srcConnection = IntPtr.Zero;
             IntPtr dstConnection = IntPtr.Zero;
 
-            vixDisk.VixDiskLibConnectParams vixParams;
-            vixParams = new vixDisk.VixDiskLibConnectParams();
-            vixDisk.VixDiskLibConnectParams vixParams2;
-            vixParams2 = new vixDisk.VixDiskLibConnectParams();
+            vixDisk.VixDiskLibConnectParams srcVixParams;
+            srcVixParams = new vixDisk.VixDiskLibConnectParams();
+            vixDisk.VixDiskLibConnectParams dstVixParams;
+            dstVixParams = new vixDisk.VixDiskLibConnectParams();
 
-            vixParams.serverName = _srcIp;
-            vixParams.creds.uid.userName = _srcLogin;
-            vixParams.creds.uid.password = _srcPassword;
-            vixParams.port = 902;
-            vixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
-            vixParams.vmxSpec = null;
+            srcVixParams.serverName = _srcIp;
+            srcVixParams.creds.uid.userName = _srcLogin;
+            srcVixParams.creds.uid.password = _srcPassword;
+            srcVixParams.port = 902;
+            srcVixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
+            srcVixParams.vmxSpec = null;
 
-            err = vixDisk.ConnectEx(ref vixParams, false, null, null, ref srcConnection);
+            err = vixDisk.ConnectEx(ref srcVixParams, false, null, null, ref srcConnection);
             if (err != VixError.VIX_OK)
                 return false;
 
-            vixParams2.serverName = _dstIp;
-            vixParams2.creds.uid.userName = _dstLogin;
-            vixParams2.creds.uid.password = _dstPassword;
-            vixParams2.port = 902;
-            vixParams2.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
-            vixParams2.vmxSpec = null;
+            dstVixParams.serverName = _dstIp;
+            dstVixParams.creds.uid.userName = _dstLogin;
+            dstVixParams.creds.uid.password = _dstPassword;
+            dstVixParams.port = 902;
+            dstVixParams.credType = (uint)vixDisk.VixDiskLibCredType.VIXDISKLIB_CRED_UID;
+            dstVixParams.vmxSpec = null;
 
-            err = vixDisk.ConnectEx(ref vixParams2, false, null, null, ref dstConnection);
+            err = vixDisk.ConnectEx(ref dstVixParams, false, null, null, ref dstConnection);
             if (err != VixError.VIX_OK)
             {
                 vixDisk.Disconnect(srcConnection);
